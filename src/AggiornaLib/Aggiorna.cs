@@ -23,7 +23,7 @@ namespace AggiornaLib
             WebClient client = new WebClient();
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 if (!string.IsNullOrWhiteSpace(url))
                 {
@@ -121,7 +121,7 @@ namespace AggiornaLib
             try
             {
                 // evita errore Could not create SSL/TLS secure channel
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;	
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;	
             }
             catch(Exception ex)
             {

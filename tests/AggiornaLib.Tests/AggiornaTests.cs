@@ -31,6 +31,7 @@ namespace AggiornaLib.Tests
 
             Assert.Equal(1, Aggiorna.CheckUpdate(Servi(200, Encoding.UTF8.GetBytes("1.2.3")), ref response, _cartella));
             Assert.Equal("1.2.3", response);
+            Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
         }
 
         [Fact]
@@ -59,6 +60,7 @@ namespace AggiornaLib.Tests
 
             Assert.Equal(1, Aggiorna.DownloadUpdateTo(Servi(200, soft), pathFolder, "setup.exe", _cartella));
             Assert.Equal(soft, File.ReadAllBytes(Path.Combine(pathFolder, "setup.exe")));
+            Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
         }
 
         [Fact]
