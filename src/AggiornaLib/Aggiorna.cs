@@ -110,7 +110,7 @@ namespace AggiornaLib
                     Directory.CreateDirectory(_logPath);
                     File.AppendAllText(Path.Combine(_logPath, LOG_FILE), log + CRLF);
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
                 }
             }
